@@ -1,5 +1,3 @@
-using VALMEBEX.Configuration;
-
 namespace VALMEBEX.Server.Configuration
 {
     /// <summary>
