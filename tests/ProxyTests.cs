@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
@@ -20,7 +21,7 @@ namespace VALMEBEX.Server.Tests
             public NameValueCollection Headers;
             readonly Task Answered;
 
-            public Upstream(int status, string header, string body)
+            public Upstream(Action<HttpListenerResponse> answer)
             {
                 var free = new TcpListener(IPAddress.Loopback, 0);
                 free.Start();
@@ -36,11 +37,7 @@ namespace VALMEBEX.Server.Tests
                     Method = context.Request.HttpMethod;
                     Headers = context.Request.Headers;
                     Body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    context.Response.StatusCode = status;
-                    context.Response.AddHeader("X-Upstream", header);
-                    var data = Encoding.UTF8.GetBytes(body);
-                    context.Response.ContentLength64 = data.Length;
-                    context.Response.OutputStream.Write(data, 0, data.Length);
+                    answer(context.Response);
                     context.Response.Close();
                     listener.Close();
                 });
@@ -55,7 +52,14 @@ namespace VALMEBEX.Server.Tests
         [Fact]
         public void RouteRelaysRequestAndResponse()
         {
-            var upstream = new Upstream(201, "yes", "pong");
+            var upstream = new Upstream(answer =>
+            {
+                answer.StatusCode = 201;
+                answer.AddHeader("X-Upstream", "yes");
+                var data = Encoding.UTF8.GetBytes("pong");
+                answer.ContentLength64 = data.Length;
+                answer.OutputStream.Write(data, 0, data.Length);
+            });
             var request = new FakeRequest { Method = "POST", Body = new MemoryStream(Encoding.UTF8.GetBytes("x=1")) };
             request.HeaderValues["X-Custom"] = "custom";
             request.HeaderValues["User-Agent"] = "agent";
@@ -72,6 +76,56 @@ namespace VALMEBEX.Server.Tests
             Assert.Equal(201, response.StatusCode);
             Assert.Equal("yes", response.Added["X-Upstream"]);
             Assert.Equal("pong", Encoding.UTF8.GetString(response.Body.ToArray()));
+        }
+    
+        [Fact]
+        public void CopyRequestSetsRestrictedHeadersThroughProperties()
+        {
+            var request = new FakeRequest();
+            request.HeaderValues["Connection"] = "close";
+            request.HeaderValues["Content-Type"] = "text/plain";
+            request.HeaderValues["Referer"] = "http://localhost/from";
+            var requestOut = (HttpWebRequest)WebRequest.Create("http://127.0.0.1/");
+
+            Proxy.CopyRequest(request, requestOut);
+
+            Assert.False(requestOut.KeepAlive);
+            Assert.Equal("*/*", requestOut.Accept);
+            Assert.Equal("text/plain", requestOut.ContentType);
+            Assert.Equal("http://localhost/from", requestOut.Referer);
+
+            request.HeaderValues["Connection"] = "keep-alive";
+            Proxy.CopyRequest(request, requestOut);
+            Assert.True(requestOut.KeepAlive);
+        }
+
+        [Fact]
+        public void CopyResponseCopiesHeadersPastARejectedOne()
+        {
+            var upstream = new Upstream(answer =>
+            {
+                answer.StatusCode = 302;
+                answer.StatusDescription = "Moved";
+                answer.AddHeader("X-Rejected", "1");
+                answer.ContentType = "text/plain";
+                answer.RedirectLocation = "http://127.0.0.1/next";
+                answer.AddHeader("X-Other", "2");
+            });
+            var requestOut = (HttpWebRequest)WebRequest.Create(upstream.Url);
+            requestOut.AllowAutoRedirect = false;
+            var response = new FakeResponse();
+
+            using (var responseIn = (HttpWebResponse)requestOut.GetResponse())
+            {
+                Proxy.CopyResponse(responseIn, response);
+            }
+
+            Assert.Equal(302, response.StatusCode);
+            Assert.Equal("Moved", response.StatusDescription);
+            Assert.Equal("text/plain", response.ContentType);
+            Assert.Equal("http://127.0.0.1/next", response.RedirectLocation);
+            Assert.Equal("2", response.Added["X-Other"]);
+            Assert.Null(response.Added["X-Rejected"]);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Web;
 using System.Web.Routing;
 using Xunit;
@@ -9,6 +10,12 @@ namespace VALMEBEX.Server.Tests
         class SendHandler : IHttpHandler
         {
             public bool IsReusable { get { return false; } }
+            public void ProcessRequest(HttpContext context) { }
+        }
+
+        class ReusableHandler : IHttpHandler
+        {
+            public bool IsReusable { get { return true; } }
             public void ProcessRequest(HttpContext context) { }
         }
 
@@ -29,6 +36,30 @@ namespace VALMEBEX.Server.Tests
             Assert.NotNull(routeData);
             Assert.IsType<SendHandler>(routeData.RouteHandler.GetHttpHandler(new RequestContext(context, routeData)));
             Assert.Null(Match(context, "~/api/other"));
+        }
+    
+        [Fact]
+        public void WildcardRouteRewritesThePath()
+        {
+            RouteHandler.AddRoute("svc", typeof(SendHandler), true);
+            var context = new FakeContext();
+            context.FakeRequest.Address = new Uri("http://localhost/svc/x/y?a=1");
+
+            var routeData = Match(context, "~/svc/x/y");
+            routeData.RouteHandler.GetHttpHandler(new RequestContext(context, routeData));
+
+            Assert.Equal(new[] { "~/svc", "/x/y", "a=1" }, context.Rewritten);
+        }
+
+        [Fact]
+        public void OnlyReusableHandlersAreHandedOutAgain()
+        {
+            var context = new RequestContext(new FakeContext(), new RouteData());
+            var reusable = RouteHandler.AddRoute("reusable", typeof(ReusableHandler)).RouteHandler;
+            var single = RouteHandler.AddRoute("single", typeof(SendHandler)).RouteHandler;
+
+            Assert.Same(reusable.GetHttpHandler(context), reusable.GetHttpHandler(context));
+            Assert.NotSame(single.GetHttpHandler(context), single.GetHttpHandler(context));
         }
     }
 }
