@@ -1,0 +1,1 @@
+<%@ Application Inherits="VALMEBEX.Server.Example.Global" %>
