@@ -85,11 +85,38 @@ namespace VALMEBEX.Server
                 }
                 else if (headerName.Equals("Expect", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    requestOut.Expect = headerValue;
+                    // The Expect property rejects "100-continue". HttpWebRequest sends that one
+                    // itself when its ServicePoint's Expect100Continue is on.
+                    if (!headerValue.Equals("100-continue", StringComparison.InvariantCultureIgnoreCase))
+                        requestOut.Expect = headerValue;
                 }
                 else if (headerName.Equals("Host", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Http.SYS handles this, don't override!
+                }
+                else if (headerName.Equals("Date", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    requestOut.Date = DateTime.Parse(headerValue, System.Globalization.CultureInfo.InvariantCulture);
+                }
+                else if (headerName.Equals("If-Modified-Since", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    requestOut.IfModifiedSince = DateTime.Parse(headerValue, System.Globalization.CultureInfo.InvariantCulture);
+                }
+                else if (headerName.Equals("Range", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    // AddRange takes one range at a time: "from-to", "from-" (a positive start) or
+                    // "-length" (a negative suffix).
+                    var range = headerValue.Split('=');
+
+                    foreach (var bounds in range[1].Split(',').Select(part => part.Trim().Split('-')))
+                    {
+                        if (bounds[0].Length == 0)
+                            requestOut.AddRange(range[0], -Int64.Parse(bounds[1]));
+                        else if (bounds[1].Length == 0)
+                            requestOut.AddRange(range[0], Int64.Parse(bounds[0]));
+                        else
+                            requestOut.AddRange(range[0], Int64.Parse(bounds[0]), Int64.Parse(bounds[1]));
+                    }
                 }
                 else if (headerName.Equals("Referer", StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -97,7 +124,12 @@ namespace VALMEBEX.Server
                 }
                 else if (headerName.Equals("Transfer-Encoding", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    requestOut.TransferEncoding = headerValue;
+                    // Chunked framing is turned on through SendChunked. The TransferEncoding
+                    // property rejects "chunked" and takes other codings only after that.
+                    requestOut.SendChunked = true;
+
+                    if (headerValue.IndexOf("chunked", StringComparison.InvariantCultureIgnoreCase) < 0)
+                        requestOut.TransferEncoding = headerValue;
                 }
                 else if (headerName.Equals("User-Agent", StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -195,6 +227,10 @@ namespace VALMEBEX.Server
                     else if (headerName.Equals("Location", StringComparison.InvariantCultureIgnoreCase))
                     {
                         responseOut.RedirectLocation = headerValue;
+                    }
+                    else if (headerName.Equals("Transfer-Encoding", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        // The body is relayed whole and already unchunked, so HTTP.sys frames it
                     }
                     else
                     {

@@ -85,6 +85,11 @@ namespace VALMEBEX.Server.Tests
             request.HeaderValues["Connection"] = "close";
             request.HeaderValues["Content-Type"] = "text/plain";
             request.HeaderValues["Referer"] = "http://localhost/from";
+            request.HeaderValues["If-Modified-Since"] = "Sun, 06 Nov 1994 08:49:37 GMT";
+            request.HeaderValues["Date"] = "Sun, 06 Nov 1994 08:49:37 GMT";
+            request.HeaderValues["Range"] = "bytes=0-99,100-";
+            request.HeaderValues["Expect"] = "100-continue";
+            request.HeaderValues["Transfer-Encoding"] = "chunked";
             var requestOut = (HttpWebRequest)WebRequest.Create("http://127.0.0.1/");
 
             Proxy.CopyRequest(request, requestOut);
@@ -93,6 +98,10 @@ namespace VALMEBEX.Server.Tests
             Assert.Equal("*/*", requestOut.Accept);
             Assert.Equal("text/plain", requestOut.ContentType);
             Assert.Equal("http://localhost/from", requestOut.Referer);
+            Assert.Equal(new DateTime(1994, 11, 6, 8, 49, 37), requestOut.IfModifiedSince.ToUniversalTime());
+            Assert.Equal(requestOut.IfModifiedSince, requestOut.Date);
+            Assert.Equal("bytes=0-99,100-", requestOut.Headers["Range"]);
+            Assert.True(requestOut.SendChunked);
 
             request.HeaderValues["Connection"] = "keep-alive";
             Proxy.CopyRequest(request, requestOut);
@@ -110,6 +119,7 @@ namespace VALMEBEX.Server.Tests
                 answer.ContentType = "text/plain";
                 answer.RedirectLocation = "http://127.0.0.1/next";
                 answer.AddHeader("X-Other", "2");
+                answer.SendChunked = true;
             });
             var requestOut = (HttpWebRequest)WebRequest.Create(upstream.Url);
             requestOut.AllowAutoRedirect = false;
@@ -126,6 +136,7 @@ namespace VALMEBEX.Server.Tests
             Assert.Equal("http://127.0.0.1/next", response.RedirectLocation);
             Assert.Equal("2", response.Added["X-Other"]);
             Assert.Null(response.Added["X-Rejected"]);
+            Assert.Null(response.Added["Transfer-Encoding"]);
         }
     }
 }
