@@ -26,17 +26,20 @@ namespace VALMEBEX.Server
         {
             // An instance is reused only while it reports IsReusable. Otherwise each request
             // creates a new one through its parameterless constructor.
-            if (Handler == null || !Handler.IsReusable)
+            // The local keeps this request's instance when another request replaces Handler.
+            var handler = Handler;
+
+            if (handler == null || !handler.IsReusable)
             {
                 // Initialize new handler...
-                Handler = Activator.CreateInstance(HandlerType) as IHttpHandler;
+                Handler = handler = Activator.CreateInstance(HandlerType) as IHttpHandler;
             }
 
             // Perform any further request context modification...
             if (Callback != null)
                 Callback(requestContext);
 
-            return Handler;
+            return handler;
         }
 
         #endregion

@@ -19,6 +19,15 @@ namespace VALMEBEX.Server.Tests
             public void ProcessRequest(HttpContext context) { }
         }
 
+        /// <summary>
+        /// Runs another request while this one's path is being rewritten.
+        /// </summary>
+        class OverlappingContext : FakeContext
+        {
+            public Action Meanwhile;
+            public override void RewritePath(string filePath, string pathInfo, string queryString) { Meanwhile(); }
+        }
+
         static RouteData Match(FakeContext context, string path)
         {
             context.FakeRequest.AppPath = path;
@@ -60,6 +69,11 @@ namespace VALMEBEX.Server.Tests
 
             Assert.Same(reusable.GetHttpHandler(context), reusable.GetHttpHandler(context));
             Assert.NotSame(single.GetHttpHandler(context), single.GetHttpHandler(context));
+
+            var overlapped = RouteHandler.AddRoute("overlapped", typeof(SendHandler), true).RouteHandler;
+            IHttpHandler second = null;
+            var overlapping = new OverlappingContext { Meanwhile = () => second = overlapped.GetHttpHandler(context) };
+            Assert.NotSame(overlapped.GetHttpHandler(new RequestContext(overlapping, new RouteData())), second);
         }
     }
 }
