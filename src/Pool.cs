@@ -232,6 +232,7 @@ namespace VALMEBEX.Server
                 // The wait happens outside the lock. Release passes the item over while it stays
                 // in LockedItems.
                 queuedAcquire.WaitHandle.WaitOne();
+                queuedAcquire.WaitHandle.Dispose();
                 return queuedAcquire.UnlockedItem;
             }
 
