@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Web;
 using System.Web.Routing;
 
@@ -68,8 +69,8 @@ namespace VALMEBEX.Server
             var urlParts = url.Split('/');
             // Each segment becomes a {partN} placeholder whose default is the literal text. For
             // "api/send" the route is "{part0}/{part1}" with part0=api and part1=send.
-            var parts = new System.Collections.Generic.List<string>();
-            var defaults = new System.Web.Routing.RouteValueDictionary();
+            var parts = new List<string>();
+            var defaults = new RouteValueDictionary();
 
             for (var i = 0; i < urlParts.Length; i++)
             {
@@ -86,7 +87,7 @@ namespace VALMEBEX.Server
             if (wildcard)
                 routeUrl += "/{*path}";
 
-            var route = new System.Web.Routing.Route(
+            var route = new Route(
                 routeUrl,
                 null,
                 defaults,
